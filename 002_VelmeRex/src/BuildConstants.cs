@@ -1,0 +1,7 @@
+namespace VelmeRex;
+
+public static class BuildConstants
+{
+    public const string Manufacturer = "ZenbeRix";
+    public const string AppName = "BRIREREN Killfeed";
+}
