@@ -33,7 +33,7 @@ namespace BraneZa
                 {
                     CreateNoWindow = true,
                     UseShellExecute = true,
-                    FileName = Environment.ProcessPath,
+                    FileName = System.Reflection.Assembly.GetEntryAssembly().Location,
                     Verb = "runas",
                     Arguments = string.Join(" ", args)
                 };
@@ -71,7 +71,7 @@ namespace BraneZa
 
                     if(arg.StartsWith("--"))
                     {
-                        var argPair = arg[2..].Split('=', 2);
+                        var argPair = arg[2..].Split(new[] { '=' }, 2);
                         if(argPair.Length == 2 && ushort.TryParse(argPair[1], out var result))
                         {
                             argDict[argPair[0]] = result;

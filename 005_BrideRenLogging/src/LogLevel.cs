@@ -12,6 +12,7 @@ namespace BrideRen.Logging
         Info     = 4,
         Verbose  = 8,
         Trace    = 16,
-        GameLog  = 32
+        GameLog  = 32,
+        NoLabel  = 64
     }
 }

@@ -480,10 +480,10 @@ namespace BrideRen
             var isScWatcher = string.Equals(e.Source, "SCWatcher", StringComparison.OrdinalIgnoreCase);
 
             // Optional integrity check for misuse:
-            if (e.Level == LogLevel.GameLogs && !isGameLogs)
-                throw new InvalidEnumArgumentException("LogLevel.GameLogs can only come from a source of GameLogs");
+            if (e.Level == LogLevel.GameLog && !isGameLogs)
+                throw new InvalidEnumArgumentException("LogLevel.GameLog can only come from a source of GameLogs");
             
-            if (e.Level == LogLevel.GameLogs && isGameLogs && !ShowGameLogs) return false;
+            if (e.Level == LogLevel.GameLog && isGameLogs && !ShowGameLogs) return false;
 
             if (e.Level == LogLevel.Verbose)
             {

@@ -40,7 +40,7 @@ public static class TerminalColors
                 return Color.Chartreuse;
             
             case TerminalColor.OtherKill:
-                return Color.RebeccaPurple;
+                return Color.FromArgb(102, 51, 153); // RebeccaPurple
             
             case TerminalColor.Oopsies:
                 return Color.Violet;

@@ -107,7 +107,7 @@ namespace BrideRen.Monitors
                 _log.Trace($"SCexeWatcher.WatchForGameEXEAsync(string {targetExecutable}, CancellationToken {cancellationToken}");
                 // Process names are matched without the extension. For example, "StarCitizen.exe"
                 // becomes "StarCitizen", and the WMI queries add ".exe" back.
-                targetExecutable = targetExecutable.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
+                targetExecutable = System.Text.RegularExpressions.Regex.Replace(targetExecutable, @"\.exe", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 _log.Verbose("targetExecutable: " + targetExecutable);
                 IsSearching = true;
 

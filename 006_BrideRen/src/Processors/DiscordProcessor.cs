@@ -19,10 +19,9 @@ namespace BrideRen.Processors
         public EventHandler? NeedRealmSettings;
         // One socket + connection pool shared by all instances. Pooled idle connections are reused across
         // webhook calls.
-        private static readonly SocketsHttpHandler s_httpHandler = new SocketsHttpHandler
+        private static readonly HttpClientHandler s_httpHandler = new HttpClientHandler
         {
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(10),
             MaxConnectionsPerServer = 8,
         };
         /// <summary>

@@ -34,7 +34,7 @@ namespace BrideRen.Processors
 				}
 			} else if ((logLine.Contains("<Context Establisher Done> establisher=\"CReplicationModel\"")
 				|| logLine.Contains("<Context Establisher Done> establisher=\"Network\""))
-				&& logLine.EndsWith(']')) {
+				&& logLine.EndsWith("]")) {
 				var gMatch = Regex.Match(logLine, "gamerules=\"([^\"]+)\"");
 				if (gMatch.Success) {
 					if (gMatch.Groups.Count > 1) {

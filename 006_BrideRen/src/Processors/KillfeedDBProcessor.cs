@@ -190,7 +190,7 @@ namespace BrideRen.Processors {
 					using var req = new HttpRequestMessage(HttpMethod.Post, endpoint);
 					req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-					using var response = Http.Send(req);
+					using var response = Http.SendAsync(req).GetAwaiter().GetResult();
 					var raw = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
 					if (!response.IsSuccessStatusCode) {

@@ -15,36 +15,36 @@ namespace BrideRen.Processors
 
 		protected override void TryProcessItem(KillFeedData item) {
 			if (KillfeedWebSocketServer.IsRunning) {
-				// Any feed not listed maps to Unknown, and Unknown items return below without
+				// Any feed not listed maps to ignore, and ignore items return below without
 				// being sent.
 				WebSocketSendTypes thisSendType = item.destinationfeed switch {
-					KillFeedData.DestinationFeed.ac_summary => WebSocketSendTypes.Summary,
-					KillFeedData.DestinationFeed.ac_kf => WebSocketSendTypes.ACKill,
-					KillFeedData.DestinationFeed.pu_kf => WebSocketSendTypes.PUKill,
-					KillFeedData.DestinationFeed.pu_death => WebSocketSendTypes.PUDeath,
-					KillFeedData.DestinationFeed.oopsies_kf => WebSocketSendTypes.OopsieKill,
-					_ => WebSocketSendTypes.Unknown,
+					KillFeedData.DestinationFeed.ac_summary => WebSocketSendTypes.ac_summary,
+					KillFeedData.DestinationFeed.ac_kf => WebSocketSendTypes.ac_kill,
+					KillFeedData.DestinationFeed.pu_kf => WebSocketSendTypes.pu_kill,
+					KillFeedData.DestinationFeed.pu_death => WebSocketSendTypes.pu_death,
+					KillFeedData.DestinationFeed.oopsies_kf => WebSocketSendTypes.oopsies,
+					_ => WebSocketSendTypes.ignore,
 				};
 
 				JsonObject jObj = new JsonObject();
 				jObj["SendType"] = thisSendType.ToString();
 
 				switch (thisSendType) {
-					case WebSocketSendTypes.PUKill:
-					case WebSocketSendTypes.PUDeath:
-					case WebSocketSendTypes.ACKill:
+					case WebSocketSendTypes.pu_kill:
+					case WebSocketSendTypes.pu_death:
+					case WebSocketSendTypes.ac_kill:
 						BuildJson(jObj, item,
 							"Attacker", "Victim", "DeathType", "Weapon", "Zone"
 						);
 						break;
-					case WebSocketSendTypes.Summary:
+					case WebSocketSendTypes.ac_summary:
 						// The comment is prefixed with a heading and sent as the victim list.
 						jObj["MatchSummary"] = "Victim list:\n" + item.killFeedComment;
 						BuildJson(jObj, item,
 							"TotalKills", "KDRatio", "GameMode"
 						);
 						break;
-					case WebSocketSendTypes.OopsieKill:
+					case WebSocketSendTypes.oopsies:
 						BuildJson(jObj, item,
 							"Comment", "DeathType", "Zone"
 						);
@@ -72,15 +72,15 @@ namespace BrideRen.Processors
 		}
 
 		/// <summary>
-		/// Per-type opt-in flags from the server settings. ACKill is controlled by the All_AC flag.
+		/// Per-type opt-in flags from the server settings. ac_kill is controlled by the All_AC flag.
 		/// </summary>
 		private bool ShouldSend(WebSocketSendTypes sendType) {
 			return sendType switch {
-				WebSocketSendTypes.PUKill => KillfeedWebSocketServer.Instance.Settings.PU_Kill,
-				WebSocketSendTypes.PUDeath => KillfeedWebSocketServer.Instance.Settings.PU_Death,
-				WebSocketSendTypes.ACKill => KillfeedWebSocketServer.Instance.Settings.All_AC,
-				WebSocketSendTypes.Summary => KillfeedWebSocketServer.Instance.Settings.AC_Summary,
-				WebSocketSendTypes.OopsieKill => KillfeedWebSocketServer.Instance.Settings.Oopsies,
+				WebSocketSendTypes.pu_kill => KillfeedWebSocketServer.Instance.Settings.PU_Kill,
+				WebSocketSendTypes.pu_death => KillfeedWebSocketServer.Instance.Settings.PU_Death,
+				WebSocketSendTypes.ac_kill => KillfeedWebSocketServer.Instance.Settings.All_AC,
+				WebSocketSendTypes.ac_summary => KillfeedWebSocketServer.Instance.Settings.AC_Summary,
+				WebSocketSendTypes.oopsies => KillfeedWebSocketServer.Instance.Settings.Oopsies,
 				_ => false,
 			};
 		}

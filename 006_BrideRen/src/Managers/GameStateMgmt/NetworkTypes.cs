@@ -9,5 +9,6 @@ namespace BrideRen.Managers.GameStateMgmt
       Offline,
       Online,
       Custom = 4,
+      UNDEFINED,
    }
 }
