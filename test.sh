@@ -1,0 +1,43 @@
+#!/usr/bin/env bash
+# Installs what is missing, builds everything and runs all tests.
+# Usage: bash test.sh   (as root, or with sudo rights for the apt step)
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$PWD
+
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v Xvfb >/dev/null || need+=(xvfb)
+[ -e /usr/share/doc/ca-certificates-mono ] || need+=(ca-certificates-mono)
+command -v openssl >/dev/null || need+=(openssl)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+dotnet build BrideRen.slnx -nologo -v q -clp:ErrorsOnly
+
+# WinForms needs a display; settings go to a throw-away profile.
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :97 -screen 0 1280x900x24 >/dev/null 2>&1 &
+  xvfb=$!
+  trap 'kill $xvfb 2>/dev/null || true' EXIT
+  export DISPLAY=:97
+  sleep 1
+fi
+profile=$(mktemp -d)
+export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US.UTF-8
+
+runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+set +e
+mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noappdomain -parallel none 2>&1 \
+  | grep -v '^SendMessage (' | tee "$profile/mono-tests.log"
+status=${PIPESTATUS[0]}
+set -e
+
+summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$profile/mono-tests.log" | tail -1)
+total=$(sed 's/Total: \([0-9]*\).*/\1/' <<<"$summary")
+failed=$(sed 's/.*Errors: \([0-9]*\), Failed: \([0-9]*\)/\1 + \2/' <<<"$summary")
+failed=$((failed))
+echo "$((total - failed)) passed, $failed failed"
+exit $status
