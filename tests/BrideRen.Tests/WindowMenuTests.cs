@@ -1,0 +1,50 @@
+namespace BrideRen.Tests;
+
+/// <summary>
+/// The Replay and View menus of the window.
+/// </summary>
+[Collection("Killfeed window")]
+public class WindowMenuTests(KillfeedWindowFixture window)
+{
+    private ToolStripItem MenuItem(string menu, string item) =>
+        ((ToolStripMenuItem)window.Window.MainMenuStrip.Items[menu]).DropDownItems[item];
+
+    [Fact]
+    public void ReplayedLogIsRoutedLikeTheLiveLog()
+    {
+        var log = Path.GetTempFileName();
+        File.WriteAllLines(log, new[]
+        {
+            "<2026-12-01T21:00:00.000Z> [Notice] <AccountLoginCharacterStatus_Character> Character: name ReplayPlayer - state STATE_CURRENT [Login]",
+            "<2026-12-01T21:00:00.100Z> [Notice] <Context Establisher Done> establisher=\"CReplicationModel\" gamerules=\"SC_Default\" [Team_Network]",
+            "<2026-12-01T21:00:30.000Z> [Notice] <Actor Death> CActor::Kill: 'ReplayVictim' [2] in zone 'Zone_Alpha' killed by 'ReplayPlayer' [1] using 'gun_7' [Class gun] with damage type 'Bullet' from direction x: 0 [Team_ActorTech]",
+            "<2026-12-01T21:01:00.000Z> [Notice] <Actor Death> CActor::Kill: 'ReplayPlayer' [1] in zone 'Zone_Alpha' killed by 'Kopion_Hunter_3' [3] using 'claws' [Class claws] with damage type 'Melee' from direction x: 0 [Team_ActorTech]"
+        });
+
+        window.OnUI(() =>
+        {
+            MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick();
+            window.Window.OpenReplay(log);
+            window.Window.Controls.OfType<ToolStrip>().Single(s => s is not MenuStrip).Items["replayPlayPauseButton"].PerformClick();
+        });
+
+        window.WaitForTerminal("[Default] [Killfeed]  OOPSIES! You were killed by Kopion_Hunter_3 using a claws.", seconds: 20);
+        Assert.Contains("[Default] [Killfeed]  KillFeedData | Attacker: ReplayPlayer  Victim: ReplayVictim  DeathType: Bullet  Weapon: gun  Zone: Zone_Alpha", window.TerminalText());
+        Assert.Equal(Color.Chartreuse.ToArgb(), window.ColorOf("Attacker: ReplayPlayer  Victim: ReplayVictim").ToArgb());
+        window.OnUI(() => MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick());
+    }
+
+    [Fact]
+    public void GameLogsItemShowsAndHidesTheRawLogLines()
+    {
+        window.AppendToGameLog(new[] { "<2026-12-01T22:00:00.000Z> hidden raw line" });
+        Thread.Sleep(1500);
+
+        window.OnUI(() => MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+        window.AppendToGameLog(new[] { "<2026-12-01T22:00:01.000Z> shown raw line" });
+        window.WaitForTerminal("[GameLog] [GameLogs]  <2026-12-01T22:00:01.000Z> shown raw line", seconds: 10);
+        window.OnUI(() => MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+
+        Assert.DoesNotContain("hidden raw line", window.TerminalText());
+    }
+}
