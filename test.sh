@@ -10,6 +10,7 @@ command -v mono >/dev/null || need+=(mono-complete)
 command -v Xvfb >/dev/null || need+=(xvfb)
 [ -e /usr/share/doc/ca-certificates-mono ] || need+=(ca-certificates-mono)
 command -v openssl >/dev/null || need+=(openssl)
+command -v python3 >/dev/null || need+=(python3)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -30,14 +31,22 @@ export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noappdomain -parallel none 2>&1 \
+mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noshadow -parallel none 2>&1 \
   | grep -v '^SendMessage (' | tee "$profile/mono-tests.log"
 status=${PIPESTATUS[0]}
 set -e
 
+
+# The WebSocket job runs on .NET 10 (Mono's HttpListener has no server WebSockets).
+set +e
+dotnet test tests/BrideRen.Websocket.Tests -nologo -v q 2>&1 | tee "$profile/net10-tests.log"
+status10=${PIPESTATUS[0]}
+set -e
+
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$profile/mono-tests.log" | tail -1)
 total=$(sed 's/Total: \([0-9]*\).*/\1/' <<<"$summary")
-failed=$(sed 's/.*Errors: \([0-9]*\), Failed: \([0-9]*\)/\1 + \2/' <<<"$summary")
-failed=$((failed))
-echo "$((total - failed)) passed, $failed failed"
-exit $status
+failed=$(( $(sed 's/.*Errors: \([0-9]*\), Failed: \([0-9]*\)/\1 + \2/' <<<"$summary") ))
+passed10=$(grep -o 'Passed: *[0-9]*' "$profile/net10-tests.log" | grep -o '[0-9]*' | tail -1)
+failed10=$(grep -o 'Failed: *[0-9]*' "$profile/net10-tests.log" | grep -o '[0-9]*' | tail -1)
+echo "$((total - failed + ${passed10:-0})) passed, $((failed + ${failed10:-0})) failed"
+[ "$status" -eq 0 ] && [ "$status10" -eq 0 ]

@@ -1,3 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using BrideRen.Managers;
+using BrideRen.Websocket;
+
 namespace BrideRen.Tests;
 
 /// <summary>
@@ -46,5 +52,44 @@ public class WindowMenuTests(KillfeedWindowFixture window)
         window.OnUI(() => MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
 
         Assert.DoesNotContain("hidden raw line", window.TerminalText());
+    }
+
+    [Fact]
+    public void WebSocketStartSetsUpThePortListensAndStops()
+    {
+        var netshState = Path.Combine(Path.GetTempPath(), "netsh-" + Guid.NewGuid().ToString("N") + ".json");
+        Environment.SetEnvironmentVariable("NETSH_STUB_STATE", netshState);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(KillfeedWindowFixture.RepoRoot, "stubs", "netsh") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var startStop = (ToolStripMenuItem)MenuItem("webSocketMenu", "wsStartStopItem");
+
+        window.OnUI(() =>
+        {
+            var portBox = (ToolStripTextBox)MenuItem("webSocketMenu", "wsPortBox");
+            portBox.Text = port.ToString();
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(portBox.TextBox, new object[] { new KeyEventArgs(Keys.Enter) });
+            MenuItem("webSocketMenu", "wsPUDeathItem").PerformClick();
+        });
+        Properties.Settings.Default.Reload();
+        var saved = WebSocketSettingsManager.LoadSettings();
+        Assert.Equal(port, saved.Port);
+        Assert.Equal(KillfeedWebSocketServer.Instance.Settings.PU_Death, saved.PU_Death);
+
+        // No reservation or rule yet: Start runs the helper, which adds them through netsh.
+        window.OnUI(() => startStop.PerformClick());
+        Assert.True(SpinWait.SpinUntil(() => window.OnUI(() => startStop.Checked), 30000), "server not running");
+        Assert.True(File.Exists(netshState), window.TerminalText());
+        var netsh = File.ReadAllText(netshState);
+        Assert.Contains($"http://+:{port}/BrideRen.Websocket", netsh);
+        Assert.Contains($"\"localport\": \"{port}\"", netsh);
+        using (var client = new TcpClient())
+            client.Connect(IPAddress.Loopback, port);
+
+        window.OnUI(() => startStop.PerformClick());
+        Assert.True(SpinWait.SpinUntil(() => !window.OnUI(() => startStop.Checked), 30000), "server still running");
     }
 }
