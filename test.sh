@@ -27,11 +27,16 @@ if [ -z "${DISPLAY:-}" ]; then
   sleep 1
 fi
 profile=$(mktemp -d)
+# The outside services' stand-in (certificate, /etc/hosts names, server); records go to $SERVICES_DIR.
+export SERVICES_DIR=/tmp/kf-services
+rm -rf "$SERVICES_DIR/records"
+bash stubs/services/start
+trap 'kill $(cat "$SERVICES_DIR/pid") 2>/dev/null || true; kill ${xvfb:-} 2>/dev/null || true' EXIT
 export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US.UTF-8
 
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noshadow -parallel none 2>&1 \
+mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noshadow -parallel none -verbose 2>&1 \
   | grep -v '^SendMessage (' | tee "$profile/mono-tests.log"
 status=${PIPESTATUS[0]}
 set -e

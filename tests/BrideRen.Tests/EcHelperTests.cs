@@ -42,8 +42,9 @@ public class EcHelperTests
     [Fact]
     public void NewPortReplacesTheOldReservationAndRuleAndCleanupRemovesThem()
     {
-        Run("netsh", new NetshArgs(7001).UrlAclAdd);
-        Run("netsh", new NetshArgs(7001).AdvFirewallAdd);
+        var netsh = Path.Combine(KillfeedWindowFixture.RepoRoot, "stubs", "netsh", "netsh");
+        Run(netsh, new NetshArgs(7001).UrlAclAdd);
+        Run(netsh, new NetshArgs(7001).AdvFirewallAdd);
 
         Assert.Equal(0, RunHelper("--newport=7002"));
         var (urls, ports) = NetshState();

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace BrideRen.Tests;
 
@@ -14,11 +15,20 @@ public sealed class KillfeedWindowFixture : IDisposable
     public Killfeed Window { get; private set; } = null!;
     public string GameDir { get; } = Path.Combine(Path.GetTempPath(), "kf-game-" + Guid.NewGuid().ToString("N"));
     public string GameLogPath => Path.Combine(GameDir, "LIVE", "Game.log");
+    private readonly int gamePid;
 
     public KillfeedWindowFixture()
     {
-        using (var game = Process.Start("bash", $"\"{RepoRoot}/stubs/game/start\" \"{GameDir}\""))
+        var start = new ProcessStartInfo("bash", $"\"{RepoRoot}/stubs/game/start\" \"{GameDir}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (var game = Process.Start(start)!)
+        {
+            gamePid = int.Parse(Regex.Match(game.StandardOutput.ReadToEnd(), @"pid (\d+)").Groups[1].Value);
             game.WaitForExit();
+        }
+
+        // The window links the install saved in the settings when it starts.
+        Properties.Settings.Default.InstallGuid = ServiceRecords.TestSquadron;
+        Properties.Settings.Default.Save();
 
         var shown = new ManualResetEventSlim();
         var ui = new Thread(() =>
@@ -34,6 +44,7 @@ public sealed class KillfeedWindowFixture : IDisposable
 
         // The watcher polls every 5 s; the monitor then reads from the end of Game.log.
         WaitForTerminal("Monitoring log file...");
+        WaitForTerminal("Discord Server Identifier Set: Test Squadron");
         Thread.Sleep(1000);
     }
 
@@ -85,15 +96,7 @@ public sealed class KillfeedWindowFixture : IDisposable
     public void Dispose()
     {
         try { OnUI(() => Window.Close()); } catch { }
-        foreach (var game in Process.GetProcessesByName("StarCitizen"))
-        {
-            try
-            {
-                if (game.MainModule?.FileName.StartsWith(GameDir) == true)
-                    game.Kill();
-            }
-            catch { }
-        }
+        try { Process.GetProcessById(gamePid).Kill(); } catch { }
     }
 }
 

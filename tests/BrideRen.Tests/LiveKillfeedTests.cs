@@ -13,9 +13,13 @@ public class LiveKillfeedTests(KillfeedWindowFixture window)
     [Fact]
     public void GameLogKillsReachTheirFeedsInTheTerminal()
     {
+        const string summary = "[Default] [Killfeed]  Processing AC summary: GameMode: EA_FPSGunGame | Total Kills: 2 | K/D Ratio: 2.000";
+        const string arenaKill = "[Info]    [Killfeed]  KillFeedData | Attacker: PlayerOne  Victim: ArenaFoe";
+        int summaries = window.CountInTerminal(summary), arenaKills = window.CountInTerminal(arenaKill);
+
         window.AppendToGameLog(File.ReadAllLines(KillfeedWindowFixture.SampleLog));
 
-        window.WaitForTerminal("[Default] [Killfeed]  Processing AC summary: GameMode: EA_FPSGunGame | Total Kills: 2 | K/D Ratio: 2.000");
+        window.WaitForTerminal(summary, summaries + 1);
         string text = window.TerminalText();
 
         // PU kill by the player: pu_kf, logged at Default in the player's kill colour.
@@ -28,7 +32,7 @@ public class LiveKillfeedTests(KillfeedWindowFixture window)
         Assert.Contains("[Default] [Killfeed]  OOPSIES! You were killed by PU_Human_Enemy_GroundCombat_NPC_Pirate_1337 using a ksar_smg_energy_01.", text);
         Assert.Equal(Color.Violet.ToArgb(), window.ColorOf("OOPSIES! You were killed by PU_Human").ToArgb());
         // Arena kills: ac_kf at Info, then one summary when the game mode is destroyed.
-        Assert.Equal(2, window.CountInTerminal("[Info]    [Killfeed]  KillFeedData | Attacker: PlayerOne  Victim: ArenaFoe"));
+        Assert.Equal(arenaKills + 2, window.CountInTerminal(arenaKill));
         Assert.Contains("[Info]    [Killfeed]  KillFeedData | Attacker: ArenaFoe  Victim: PlayerOne", text);
         Assert.Contains("[Info]    [GmState]   GameState is ArenaCommander", text);
     }
