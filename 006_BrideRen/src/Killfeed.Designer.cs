@@ -82,6 +82,7 @@ namespace BrideRen
             this.installGuidBox});
             this.discordMenu.Name = "discordMenu";
             this.discordMenu.Text = "Discord";
+            this.discordMenu.DropDownClosed += new System.EventHandler(this.discordMenu_DropDownClosed);
             this.installGuidLabel.Enabled = false;
             this.installGuidLabel.Text = "Install GUID (Enter applies)";
             this.installGuidBox.Name = "installGuidBox";
@@ -102,6 +103,7 @@ namespace BrideRen
             this.wsOopsiesItem});
             this.webSocketMenu.Name = "webSocketMenu";
             this.webSocketMenu.Text = "WebSocket";
+            this.webSocketMenu.DropDownClosed += new System.EventHandler(this.webSocketMenu_DropDownClosed);
             this.wsStartStopItem.Name = "wsStartStopItem";
             this.wsStartStopItem.Text = "Start/Stop";
             this.wsStartStopItem.Click += new System.EventHandler(this.wsStartStopItem_Click);

@@ -156,6 +156,19 @@ namespace BrideRen
             if (e.KeyCode != Keys.Enter)
                 return;
             e.SuppressKeyPress = true;
+            ApplyInstallGuidBox();
+        }
+
+        private void discordMenu_DropDownClosed(object sender, EventArgs e) => ApplyInstallGuidBox();
+
+        /// <summary>
+        /// Mono turns Enter in a menu text box into a click that closes the menu, so the box is
+        /// also applied when its menu closes; an unchanged value is not applied again.
+        /// </summary>
+        private void ApplyInstallGuidBox()
+        {
+            if (installGuidBox.Text.Trim() == Settings.Default.InstallGuid)
+                return;
 
             if (!Guid.TryParse(installGuidBox.Text.Trim(), out var installGuid))
             {
@@ -163,7 +176,7 @@ namespace BrideRen
                 return;
             }
 
-            Settings.Default.InstallGuid = installGuid.ToString();
+            installGuidBox.Text = Settings.Default.InstallGuid = installGuid.ToString();
             Settings.Default.Save();
             _ = ApplyInstallGuidAsync(installGuid);
         }
@@ -245,6 +258,15 @@ namespace BrideRen
             if (e.KeyCode != Keys.Enter)
                 return;
             e.SuppressKeyPress = true;
+            ApplyPortBox();
+        }
+
+        private void webSocketMenu_DropDownClosed(object sender, EventArgs e) => ApplyPortBox();
+
+        private void ApplyPortBox()
+        {
+            if (wsPortBox.Text.Trim() == KillfeedWebSocketServer.Instance.Settings.Port.ToString())
+                return;
 
             if (!ushort.TryParse(wsPortBox.Text.Trim(), out var port) || port == 0)
             {
