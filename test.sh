@@ -3,14 +3,10 @@
 # Usage: bash test.sh   (as root, or with sudo rights for the apt step)
 set -euo pipefail
 cd "$(dirname "$0")"
-root=$PWD
-
 need=()
-command -v mono >/dev/null || need+=(mono-complete)
-command -v Xvfb >/dev/null || need+=(xvfb)
-[ -e /usr/share/doc/ca-certificates-mono ] || need+=(ca-certificates-mono)
-command -v openssl >/dev/null || need+=(openssl)
-command -v python3 >/dev/null || need+=(python3)
+for package in mono-complete xvfb ca-certificates-mono openssl python3; do
+  dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
+done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -34,13 +30,13 @@ bash stubs/services/start
 trap 'kill $(cat "$SERVICES_DIR/pid") 2>/dev/null || true; kill ${xvfb:-} 2>/dev/null || true' EXIT
 export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US.UTF-8
 
-runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner="${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 mono "$runner" tests/BrideRen.Tests/bin/Debug/net48/BrideRen.Tests.dll -noshadow -parallel none -verbose 2>&1 \
   | grep -v '^SendMessage (' | tee "$profile/mono-tests.log"
 status=${PIPESTATUS[0]}
 set -e
-
 
 # The WebSocket job runs on .NET 10 (Mono's HttpListener has no server WebSockets).
 set +e

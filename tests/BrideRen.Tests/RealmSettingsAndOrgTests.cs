@@ -52,6 +52,18 @@ public class RealmSettingsAndOrgTests
         Assert.Single(failures);
     }
 
+    [Fact]
+    public async Task UnknownInstallGetsAnEmptyTokenAnEmptyWebhookAndNoRealm()
+    {
+        var unknown = Guid.NewGuid();
+
+        Assert.Equal(string.Empty, await EphemeralTokenManager.GetWriteTokenAsync(unknown));
+        var webhook = await EphemeralTokenManager.FetchKFWebhook(unknown, "pu_kf");
+        Assert.Equal(0, webhook.Length);
+        Assert.True(webhook.IsReadOnly());
+        Assert.Null(await EphemeralTokenManager.FetchGuidRealm(unknown));
+    }
+
     [Theory]
     [InlineData("PlayerOne", "MAINORG")]
     [InlineData("RivalPilot", "*No Org*")]
