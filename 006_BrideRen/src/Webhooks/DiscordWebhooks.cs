@@ -39,13 +39,13 @@ namespace BrideRen.Webhooks
         public async Task<SecureString> FetchWebhookSecret(DiscordWebhookURLs requestedFeed)
         {
             // A cache miss fetches from the token service using the current guid; a failed fetch
-            // throws and nothing is cached.
+            // gives an empty secret and nothing is cached.
             if (!webhooksCache.TryGetValue(requestedFeed, out var retVal))
             {
                 retVal = await EphemeralTokenManager.FetchKFWebhook(guid, requestedFeed.ToString());
                 // Add throws on a duplicate key, which can happen if two awaits for the same feed
                 // overlap.
-                webhooksCache.Add(requestedFeed, retVal);
+                if (retVal.Length > 0) webhooksCache.Add(requestedFeed, retVal);
             }
             return retVal;
         }
