@@ -181,7 +181,7 @@ namespace BrideRen
             _ = ApplyInstallGuidAsync(installGuid);
         }
 
-        internal async Task ApplyInstallGuidAsync(Guid installGuid)
+        private async Task ApplyInstallGuidAsync(Guid installGuid)
         {
             GuidRealm? realm = await EphemeralTokenManager.FetchGuidRealm(installGuid);
             if (realm is null)

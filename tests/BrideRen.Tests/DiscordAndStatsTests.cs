@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 
 namespace BrideRen.Tests;
@@ -81,11 +80,5 @@ public class DiscordAndStatsTests(KillfeedWindowFixture window)
         }
     }
 
-    private void ApplyInstallGuid(string guid) => window.OnUI(() =>
-    {
-        var box = (ToolStripTextBox)((ToolStripMenuItem)window.Window.MainMenuStrip.Items["discordMenu"]).DropDownItems["installGuidBox"];
-        box.Text = guid;
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(box.TextBox, new object[] { new KeyEventArgs(Keys.Enter) });
-    });
+    private void ApplyInstallGuid(string guid) => window.OnUI(() => window.EnterInMenuBox("discordMenu", "installGuidBox", guid));
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text.RegularExpressions;
 
 namespace BrideRen.Tests;
@@ -63,6 +64,20 @@ public sealed class KillfeedWindowFixture : IDisposable
     public void OnUI(Action action) => Window.Invoke(action);
 
     public string TerminalText() => OnUI(() => TerminalBox.Text);
+
+    public ToolStripItem MenuItem(string menu, string item) =>
+        ((ToolStripMenuItem)Window.MainMenuStrip.Items[menu]).DropDownItems[item];
+
+    /// <summary>
+    /// Types text into a menu text box and presses Enter in it; call on the UI thread.
+    /// </summary>
+    public void EnterInMenuBox(string menu, string box, string text)
+    {
+        var textBox = (ToolStripTextBox)MenuItem(menu, box);
+        textBox.Text = text;
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(textBox.TextBox, new object[] { new KeyEventArgs(Keys.Enter) });
+    }
 
     public int CountInTerminal(string text)
     {

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using BrideRen.Managers;
 using BrideRen.Websocket;
 
@@ -12,9 +11,6 @@ namespace BrideRen.Tests;
 [Collection("Killfeed window")]
 public class WindowMenuTests(KillfeedWindowFixture window)
 {
-    private ToolStripItem MenuItem(string menu, string item) =>
-        ((ToolStripMenuItem)window.Window.MainMenuStrip.Items[menu]).DropDownItems[item];
-
     [Fact]
     public void ReplayedLogIsRoutedLikeTheLiveLog()
     {
@@ -29,7 +25,7 @@ public class WindowMenuTests(KillfeedWindowFixture window)
 
         window.OnUI(() =>
         {
-            MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick();
+            window.MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick();
             window.Window.OpenReplay(log);
             window.Window.Controls.OfType<ToolStrip>().Single(s => s is not MenuStrip).Items["replayPlayPauseButton"].PerformClick();
         });
@@ -37,7 +33,7 @@ public class WindowMenuTests(KillfeedWindowFixture window)
         window.WaitForTerminal("[Default] [Killfeed]  OOPSIES! You were killed by Kopion_Hunter_3 using a claws.", seconds: 20);
         Assert.Contains("[Default] [Killfeed]  KillFeedData | Attacker: ReplayPlayer  Victim: ReplayVictim  DeathType: Bullet  Weapon: gun  Zone: Zone_Alpha", window.TerminalText());
         Assert.Equal(Color.Chartreuse.ToArgb(), window.ColorOf("Attacker: ReplayPlayer  Victim: ReplayVictim").ToArgb());
-        window.OnUI(() => MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick());
+        window.OnUI(() => window.MenuItem("replayMenu", "replayIgnoreIntervalsItem").PerformClick());
     }
 
     [Fact]
@@ -46,10 +42,10 @@ public class WindowMenuTests(KillfeedWindowFixture window)
         window.AppendToGameLog(new[] { "<2026-12-01T22:00:00.000Z> hidden raw line" });
         Thread.Sleep(1500);
 
-        window.OnUI(() => MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+        window.OnUI(() => window.MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
         window.AppendToGameLog(new[] { "<2026-12-01T22:00:01.000Z> shown raw line" });
         window.WaitForTerminal("[GameLog] [GameLogs]  <2026-12-01T22:00:01.000Z> shown raw line", seconds: 10);
-        window.OnUI(() => MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+        window.OnUI(() => window.MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
 
         Assert.DoesNotContain("hidden raw line", window.TerminalText());
     }
@@ -64,15 +60,12 @@ public class WindowMenuTests(KillfeedWindowFixture window)
         probe.Start();
         var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var startStop = (ToolStripMenuItem)MenuItem("webSocketMenu", "wsStartStopItem");
+        var startStop = (ToolStripMenuItem)window.MenuItem("webSocketMenu", "wsStartStopItem");
 
         window.OnUI(() =>
         {
-            var portBox = (ToolStripTextBox)MenuItem("webSocketMenu", "wsPortBox");
-            portBox.Text = port.ToString();
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
-                .Invoke(portBox.TextBox, new object[] { new KeyEventArgs(Keys.Enter) });
-            MenuItem("webSocketMenu", "wsPUDeathItem").PerformClick();
+            window.EnterInMenuBox("webSocketMenu", "wsPortBox", port.ToString());
+            window.MenuItem("webSocketMenu", "wsPUDeathItem").PerformClick();
         });
         Properties.Settings.Default.Reload();
         var saved = WebSocketSettingsManager.LoadSettings();
