@@ -81,15 +81,16 @@ public class ReplayManager
         var replayEvent = currentReplayEvents.Dequeue();
         if (OnReplayLogLineReported is not null)
             OnReplayLogLineReported(this, new ReplayLogLineReportArgs(replayEvent.LogLine));
-        // Game-state events always wait, even with IgnoreIntervals set; other events wait only
-        // when intervals are honoured and the gap is non-zero.
-        if (replayEvent.IsGameStateEvent || (!IgnoreIntervals && replayEvent.ReplayDuration != TimeSpan.Zero))
+        var nextEvent = currentReplayEvents.Count > 0 ? currentReplayEvents.Peek() : null;
+        // The gap before a game-state event is always waited, even with IgnoreIntervals set; other
+        // gaps only when intervals are honoured and the gap is non-zero.
+        if (nextEvent is not null && (nextEvent.IsGameStateEvent || (!IgnoreIntervals && nextEvent.ReplayDuration != TimeSpan.Zero)))
         {
             try
             {
-                // Each event waits for its own ReplayDuration, the gap since the line before it,
-                // so a line is reported first and the delay then holds back the next one.
-                await Task.Delay(replayEvent.ReplayDuration, __cts.Token);
+                // Each event's ReplayDuration is the gap since the line before it, so once a line
+                // is reported the delay is the next line's own gap.
+                await Task.Delay(nextEvent.ReplayDuration, __cts.Token);
             }
             catch (TaskCanceledException)
             {
@@ -100,7 +101,7 @@ public class ReplayManager
 
     public async Task Start()
     {
-        if (currentReplayEvents is null)
+        if (currentReplayEvents is null || currentReplayEvents.Count == 0)
             InitializeNewReplay();
         
         isReplaying = true;
@@ -135,7 +136,7 @@ public class ReplayManager
 
         try
         {
-            //3s timeout caps the wait of the dequeued event
+            //3s timeout caps the wait for the gap after the dequeued event
             await DequeueNext(new CancellationTokenSource(3000));
         }
         catch (TaskCanceledException)

@@ -276,7 +276,7 @@ namespace BrideRen.Websocket
                 }
                 return true;
             }
-            catch (System.ComponentModel.Win32Exception ex) when (ex.ErrorCode == -2147467259)
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) // ERROR_CANCELLED
             {
                 // User canceled the UAC prompt or UAC was blocked
                 OnWsEvent(wsEventType.Warning, "User likely canceled the UAC prompt or it was blocked.");
@@ -353,8 +353,9 @@ namespace BrideRen.Websocket
                         OnWsEvent(wsEventType.Trace, "Aborting remaining connected sockets");
                         foreach (var socket in _connectedSockets)
                         {
-                            // Only sockets still Open are aborted here.
-                            if (socket != null && socket.State == WebSocketState.Open)
+                            // Sockets not Closed by now, including those still waiting for the
+                            // client's close reply, are aborted here.
+                            if (socket != null && socket.State != WebSocketState.Closed)
                             {
                                 socket.Abort(); // Forceful cleanup
                             }
@@ -383,11 +384,12 @@ namespace BrideRen.Websocket
                     OnWsEvent(wsEventType.Trace, "_httpListener stopped");
 
                     // Close disposes this listener and it cannot be started again, hence the new
-                    // instance.
+                    // instance, bound to the same prefix because Start only adds one when none is set.
                     _httpListener.Close();
                     OnWsEvent(wsEventType.Trace, "_httpListener closed");
 
                     _httpListener = new HttpListener();
+                    _httpListener.Prefixes.Add(_webSocketPrefix);
                     OnWsEvent(wsEventType.Trace, "_httpListener re-initialized");
 
                     OnWsEvent(wsEventType.Default, $"Stopped.");
@@ -420,6 +422,7 @@ namespace BrideRen.Websocket
         /// </summary>
         private async Task ListenForConnections()
         {
+            var listener = _httpListener;
             try
             {
                 OnWsEvent(wsEventType.Trace, "Calling HttpListener.Start()");
@@ -507,8 +510,10 @@ namespace BrideRen.Websocket
                 }
             }
 
-            // Runs on every exit from the loop, including the breaks caused by Stop.
-            _isRunning = false;
+            // Runs on every exit from the loop, including the breaks caused by Stop. A loop whose
+            // listener was replaced leaves the flag to the server that was started again.
+            if (listener == _httpListener)
+                _isRunning = false;
             IsRunningChanged?.Invoke(this, EventArgs.Empty);
             OnWsEvent(wsEventType.Trace, "ListenForConnections() has exited.");
         }
@@ -554,12 +559,12 @@ namespace BrideRen.Websocket
                 {
                     // Removing the socket here means later broadcasts skip it and SendMessageAsync
                     // finds no semaphore for it.
-                    if(socket != null && socket.State == WebSocketState.Closed)
+                    if(socket != null && socket.State != WebSocketState.Open)
                     {
                         try
                         {
                             OnWsEvent(wsEventType.Trace, "Locking on closing socket");
-                            lock (_connectedSockets)
+                            lock (_lock)
                             {
                                 OnWsEvent(wsEventType.Trace, "Removing socket from _connectedSockets");
                                 _connectedSockets.Remove(socket);
@@ -599,8 +604,8 @@ namespace BrideRen.Websocket
         {
             List<WebSocket> copy;
             OnWsEvent(wsEventType.Trace, "Broadcasting message to all connected sockets");
-            OnWsEvent(wsEventType.Trace, "Locking on _connectedSockets for array copy");
-            lock (_connectedSockets)
+            OnWsEvent(wsEventType.Trace, "Locking on _lock for array copy");
+            lock (_lock)
             {
                 copy = _connectedSockets.ToList();
             }
@@ -656,7 +661,10 @@ namespace BrideRen.Websocket
                 }
             }
             OnWsEvent(wsEventType.Trace, $"Waiting on all Semaphores for socket {socketID}");
-            await sem.WaitAsync();
+            // The client's handler disposes the semaphore when the client leaves; then there is
+            // nothing to send to.
+            try { await sem.WaitAsync(); }
+            catch (ObjectDisposedException) { return; }
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(message);
@@ -671,8 +679,9 @@ namespace BrideRen.Websocket
             {
                 OnWsEvent(wsEventType.Trace, $"Releasing SemaphorSlim on socket {socketID}");
                 // Released in finally so a failed send never leaves the socket blocked for later
-                // broadcasts.
-                sem.Release();
+                // broadcasts. A semaphore disposed meanwhile has no one left to release.
+                try { sem.Release(); }
+                catch (ObjectDisposedException) { }
             }
         }
     }

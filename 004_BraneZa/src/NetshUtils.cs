@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace BraneZa
 {
@@ -91,7 +92,9 @@ namespace BraneZa
         {
             var output = RunNetsh(NetshArgs.ShowAdvFir);
 
-            return output.Contains(NetshArgs.ruleName) && output.Contains("TCP") && output.Contains(netshArgs.Port.ToString());
+            // The port must be the whole LocalPort value: 80 must not match a rule for 8081.
+            return output.Contains(NetshArgs.ruleName) && output.Contains("TCP")
+                && Regex.IsMatch(output, $@"^LocalPort:\s+{netshArgs.Port}\s*$", RegexOptions.Multiline);
         }
 
         internal static bool TryAddUrlAcl(NetshArgs netshArgs) => RunNetsh(netshArgs.UrlAclAdd).Contains(UrlAclAddSuccess);

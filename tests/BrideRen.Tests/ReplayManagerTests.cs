@@ -62,13 +62,15 @@ public class ReplayManagerTests
     }
 
     [Fact]
-    public async Task PauseHoldsNextStepsOneLineAndStopEmptiesTheReplay()
+    public async Task PauseHoldsNextStepsOneLinePlayAfterStopStartsOver()
     {
         var path = WriteLog(Enumerable.Range(0, 6).Select(i => $"<2026-12-01T20:00:0{i}.000Z> [Notice] line {i}").ToArray());
         var manager = new ReplayManager(path);
         var reported = Record(manager);
 
         var playing = manager.PausePlay();
+        // The second line waits for its own one-second gap.
+        Assert.Single(reported);
         Assert.True(SpinWait.SpinUntil(() => reported.Count == 2, 5000));
         await manager.PausePlay();
         await playing;
@@ -80,7 +82,9 @@ public class ReplayManagerTests
         await next;
 
         manager.Stop();
-        await manager.PausePlay();
-        Assert.Equal(new[] { "line 0", "line 1", "line 2" }, reported.Select(l => l.Substring(l.Length - 6)));
+        playing = manager.PausePlay();
+        manager.Stop();
+        await playing;
+        Assert.Equal(new[] { "line 0", "line 1", "line 2", "line 0" }, reported.Select(l => l.Substring(l.Length - 6)));
     }
 }

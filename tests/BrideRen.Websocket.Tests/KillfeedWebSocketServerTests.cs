@@ -29,7 +29,7 @@ public class KillfeedWebSocketServerTests
     }
 
     [Fact]
-    public async Task ClientReceivesBroadcastsAsJsonUntilTheServerStops()
+    public async Task ClientReceivesBroadcastsAsJsonUntilTheServerStopsAndAfterARestart()
     {
         var repo = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(repo.FullName, "stubs")))
@@ -66,5 +66,17 @@ public class KillfeedWebSocketServerTests
         await stopping;
         Assert.Equal(WebSocketCloseStatus.NormalClosure, client.CloseStatus);
         Assert.False(KillfeedWebSocketServer.IsRunning);
+
+        // Started again on the same port it accepts clients again; one that drops without a
+        // close handshake is no longer counted.
+        running = new TaskCompletionSource();
+        server.Start();
+        await running.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        using var again = new ClientWebSocket();
+        await again.ConnectAsync(new Uri($"ws://localhost:{port}/BrideRen.Websocket/"), timeout.Token);
+        Assert.True(SpinWait.SpinUntil(() => server.ClientsConnected, 5000));
+        again.Abort();
+        Assert.True(SpinWait.SpinUntil(() => !server.ClientsConnected, 5000));
+        server.Stop();
     }
 }
