@@ -28,7 +28,8 @@ export SERVICES_DIR=/tmp/kf-services
 rm -rf "$SERVICES_DIR/records"
 bash stubs/services/start
 trap 'kill $(cat "$SERVICES_DIR/pid") 2>/dev/null || true; kill ${xvfb:-} 2>/dev/null || true' EXIT
-export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US.UTF-8
+# A time zone off UTC, so that a log's UTC time read as local time would show.
+export XDG_CONFIG_HOME=$profile XDG_DATA_HOME=$profile MONO_IOMAP=all LANG=en_US.UTF-8 TZ=America/New_York
 
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
 runner="${packages%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

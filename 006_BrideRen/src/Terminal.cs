@@ -154,25 +154,26 @@ namespace BrideRen
                             // The low word is x and the high word is y. Casting through short
                             // sign-extends, so points left of or above the client area (possible
                             // while captured) come out negative. For example, 0xFFFF gives -1.
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = unchecked((short)(p & 0xFFFF));
                             int y = unchecked((short)((p >> 16) & 0xFFFF));
 
                             this.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
                             HideCaretNow();
                         }
-                        break;
+                        return;
 
                     // 2) Drag moves: call OnMouseMove while capturing LMB
                     case 0x0200: // WM_MOUSEMOVE
                         if (_interceptingDrag)
                         {
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = unchecked((short)(p & 0xFFFF));
                             int y = unchecked((short)((p >> 16) & 0xFFFF));
 
                             this.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
                             HideCaretNow();
+                            return;
                         }
                         break;
 
@@ -180,7 +181,7 @@ namespace BrideRen
                     case 0x0202: // WM_LBUTTONUP
                         if (_interceptingDrag)
                         {
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = unchecked((short)(p & 0xFFFF));
                             int y = unchecked((short)((p >> 16) & 0xFFFF));
 
@@ -188,12 +189,13 @@ namespace BrideRen
                             _interceptingDrag = false;
                             this.Capture = false;
                             HideCaretNow();
+                            return;
                         }
                         break;
                 }
 
-                // Unlike LineSelectRichTextBox, every message, including intercepted button
-                // messages, is still passed on to the native control here.
+                // Intercepted button messages returned above, so the native control neither raises
+                // the mouse events a second time nor starts its own selection; the rest pass on.
                 base.WndProc(ref m);
 
                 // Some native messages can still revive the caret; kill it if it sneaks back.
@@ -238,7 +240,7 @@ namespace BrideRen
                         _interceptingDrag = true;
                         Capture = true;
                         {
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = LOWORD(p);
                             int y = HIWORD(p);
 
@@ -252,7 +254,7 @@ namespace BrideRen
                     case 0x0200: // WM_MOUSEMOVE
                         if (_interceptingDrag)
                         {
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = LOWORD(p);
                             int y = HIWORD(p);
 
@@ -265,7 +267,7 @@ namespace BrideRen
                     case 0x0202: // WM_LBUTTONUP
                         if (_interceptingDrag)
                         {
-                            int p = m.LParam.ToInt32();
+                            int p = (int)m.LParam.ToInt64();
                             int x = LOWORD(p);
                             int y = HIWORD(p);
 
@@ -347,6 +349,8 @@ namespace BrideRen
             {
                 // stop blink on any programmatic scroll too
                 _lastUserScrollOrFocus = DateTime.UtcNow;
+                // Scrolling away from the bottom stops following; back at the bottom it resumes.
+                _autoScrollEnabled = IsAtBottom();
                 NukeCaret();
             };
 
@@ -376,6 +380,7 @@ namespace BrideRen
 
             // While following is off, following switches back on after 30 seconds with no scroll,
             // wheel or focus change, checked about once a second.
+            _autoScrollTimer.Start();
             _autoScrollTimer.Tick += (s, e) =>
             {
                 if (!_autoScrollEnabled)
@@ -512,8 +517,9 @@ namespace BrideRen
         {
             if (!Instance.CanDisplayLogs)
             {
-                lock (QueueLock) { LogEventQueue.Enqueue(e); }
-                return;
+                // Checked again under the lock: DrainAll takes it after the flag is set, so an
+                // event queued here is always drained.
+                lock (QueueLock) { if (!Instance.CanDisplayLogs) { LogEventQueue.Enqueue(e); return; } }
             }
 
             if (Instance.InvokeRequired)
@@ -745,8 +751,11 @@ namespace BrideRen
                     // Nothing is cut when the cut point is 0 or negative.
                     if (cutIndex > 0)
                     {
+                        int selStart = TerminalBox.SelectionStart, selEnd = selStart + TerminalBox.SelectionLength;
                         TerminalBox.Select(0, cutIndex);
                         TerminalBox.SelectedText = string.Empty;
+                        // The caret or selection goes back where it was, less the removed text.
+                        TerminalBox.Select(Math.Max(0, selStart - cutIndex), Math.Max(0, selEnd - cutIndex) - Math.Max(0, selStart - cutIndex));
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using BrideRen.Webhooks;
 
 namespace BrideRen.Tests;
 
@@ -39,6 +40,7 @@ public class DiscordAndStatsTests(KillfeedWindowFixture window)
         Assert.Equal("PlayerOne", kill["author"]!["name"]!.ToString());
         Assert.Equal("https://killfeed-thumbs.example/resources/orgthumbs/mainorg.png", kill["author"]!["icon_url"]!.ToString());
         Assert.Equal("https://robertsspaceindustries.com/media/avatars/playerone.jpg", kill["thumbnail"]!["url"]!.ToString());
+        Assert.Equal("2026-12-01T20:01:00.000Z", kill["timestamp"]!.ToString());
 
         Assert.Equal("Bullet", Field(posts[1]["body"]!["embeds"]![0]!, "DeathType"));
 
@@ -78,6 +80,14 @@ public class DiscordAndStatsTests(KillfeedWindowFixture window)
             ApplyInstallGuid(ServiceRecords.TestSquadron);
             window.WaitForTerminal("Discord Server Identifier Set: Test Squadron", identified + 1);
         }
+    }
+
+    [Fact]
+    public async Task OverlappingFetchesOfOneWebhookBothGetItsSecret()
+    {
+        var webhooks = new DiscordWebhooks(Color.White, "test") { guid = Guid.Parse(ServiceRecords.TestSquadron) };
+        var secrets = await Task.WhenAll(webhooks.FetchWebhookSecret(DiscordWebhookURLs.pu_kf), webhooks.FetchWebhookSecret(DiscordWebhookURLs.pu_kf));
+        Assert.All(secrets, secret => Assert.True(secret.Length > 0));
     }
 
     private void ApplyInstallGuid(string guid) => window.OnUI(() => window.EnterInMenuBox("discordMenu", "installGuidBox", guid));

@@ -57,7 +57,7 @@ public sealed class KillfeedWindowFixture : IDisposable
         return dir.FullName;
     }
 
-    private RichTextBox TerminalBox => Window.Controls.OfType<Terminal>().Single().Controls.OfType<RichTextBox>().Single();
+    public RichTextBox TerminalBox => Window.Controls.OfType<Terminal>().Single().Controls.OfType<RichTextBox>().Single();
 
     public T OnUI<T>(Func<T> func) => (T)Window.Invoke(func);
 

@@ -36,4 +36,21 @@ public class LiveKillfeedTests(KillfeedWindowFixture window)
         Assert.Contains("[Info]    [Killfeed]  KillFeedData | Attacker: ArenaFoe  Victim: PlayerOne", text);
         Assert.Contains("[Info]    [GmState]   GameState is ArenaCommander", text);
     }
+
+    [Fact]
+    public void ALineTheGameWritesInTwoPartsIsReadAsOneLine()
+    {
+        window.OnUI(() => window.MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+        try
+        {
+            File.AppendAllText(window.GameLogPath, "<2026-12-01T22:00:02.000Z> first half");
+            Thread.Sleep(1000);
+            window.AppendToGameLog(new[] { " and second half" });
+            window.WaitForTerminal("[GameLog] [GameLogs]  <2026-12-01T22:00:02.000Z> first half and second half", seconds: 10);
+        }
+        finally
+        {
+            window.OnUI(() => window.MenuItem("viewMenu", "viewGameLogsItem").PerformClick());
+        }
+    }
 }

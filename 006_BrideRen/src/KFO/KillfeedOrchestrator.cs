@@ -68,7 +68,9 @@ namespace BrideRen.KFO
             this.rSM = rSM;
             if (CurrentGuidRealm != null)
             {
-                UpdateRealm(CurrentGuidRealm);
+                // UpdateRealm ignores the realm already set, so the new settings are passed on here.
+                UpdateRealmSettings(CurrentGuidRealm);
+                discordProcessor.currentRealmSettings = currentRealmSettings;
             }
         }
         /// <summary>
@@ -302,7 +304,7 @@ namespace BrideRen.KFO
                 }
 
                 var orgsArray = root["orgs"]?.AsArray();
-                if (orgsArray == null || orgsArray.Count == 0) { return "No Org"; }
+                if (orgsArray == null || orgsArray.Count == 0) { return "*No Org*"; }
 
                 // Find primary org
                 foreach (var item in orgsArray)

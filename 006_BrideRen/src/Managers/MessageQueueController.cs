@@ -78,6 +78,9 @@ namespace BrideRen.Managers
                     OnActorKillMessage?.Invoke(this, new ActorKillMessageEventArgs(item));
                     processed = true;
                 }
+
+                if (processed)
+                    OnMessageProcessed(new MessageProcessedEventArgs(item));
             }
             catch (Exception ex)
             {

@@ -32,7 +32,7 @@ namespace BrideRen.Monitors
             /// <summary>
             /// Indicates whether the log file is currently being monitored.
             /// </summary>
-            private bool isMonitoring;
+            private volatile bool isMonitoring;
 
             /// <summary>
             /// Cancellation source for the current monitoring session.
@@ -149,12 +149,10 @@ namespace BrideRen.Monitors
 
                         _rootPath = rootPath;
 
-                        // The result of Task.Delay is not awaited, so this loop spins without
-                        // pausing until the monitoring task clears isMonitoring, while _lock is
-                        // held.
+                        // Waits, with _lock held, until the monitoring task clears isMonitoring.
                         while (isMonitoring)
                         {
-                            Task.Delay(250);
+                            Thread.Sleep(250);
                         }
                         StartMonitoringGameLog(); // Attempt to resume monitoring.
                     }
@@ -250,6 +248,8 @@ namespace BrideRen.Monitors
                             // Reading starts at the current end of the file, so lines already
                             // written before monitoring began are never raised as events.
                             long lastPosition = fileStream.Length;
+                            // The start of a line the game has not finished writing yet.
+                            string partialLine = string.Empty;
 
                             while (!cancellationToken.IsCancellationRequested)
                             {
@@ -260,23 +260,24 @@ namespace BrideRen.Monitors
                                 {
                                     LogWarning("Log file was cleared. Restarting monitoring...");
                                     lastPosition = 0; // Reset to start of the file
+                                    partialLine = string.Empty;
                                 }
 
                                 if (fileStream.Length > lastPosition)
                                 {
                                     // The reader keeps its own buffer, so seeking the underlying
-                                    // stream moves where the next ReadLine reads from.
+                                    // stream moves where the next read starts.
                                     fileStream.Seek(lastPosition, SeekOrigin.Begin);
-                                    string? line;
-                                    // ReadLine returns null at the current end of file, which ends
-                                    // this batch. The loop then waits and looks again for growth.
-                                    while ((line = reader.ReadLine()) != null)
+                                    // Only whole lines are raised. Text after the last line break
+                                    // is kept and completed by the next read.
+                                    string[] lines = (partialLine + reader.ReadToEnd()).Split('\n');
+                                    partialLine = lines[lines.Length - 1];
+                                    for (int i = 0; i < lines.Length - 1; i++)
                                     {
-                                        OnLogEntryReported(new LogEntryReportEventArgs(line));
+                                        OnLogEntryReported(new LogEntryReportEventArgs(lines[i].TrimEnd('\r')));
                                     }
-                                    // The stream position can run past the last line handed out,
-                                    // because the reader fills its buffer ahead of what it has
-                                    // returned.
+                                    // The stream position is now past everything read, the
+                                    // unfinished line included.
                                     lastPosition = fileStream.Position;
                                 }
 
@@ -328,8 +329,8 @@ namespace BrideRen.Monitors
             /// </summary>
             public void Dispose()
             {
-                // Only the static reference is cleared. A running monitor task keeps going until
-                // its token is cancelled.
+                // The running monitor task is cancelled along with clearing the static reference.
+                _cts.Cancel();
                 _instance = null;
             }
 

@@ -205,9 +205,10 @@ namespace BrideRen.Monitors
             {
                 _log.Trace("SCexeWatcher.GetExecutablePath1(" + targetExecutable + ")");
 
+                Process[] matchingProcesses = [];
                 try
                 {
-                    Process[] matchingProcesses = Process.GetProcessesByName(targetExecutable);
+                    matchingProcesses = Process.GetProcessesByName(targetExecutable);
 
                     _log.Trace("Process[] matchingProcesses = Process.GetProcessesByName(" + targetExecutable + ");");
                     _log.Trace($"matchingProcesses.Length -> {matchingProcesses.Length}");
@@ -249,6 +250,10 @@ namespace BrideRen.Monitors
                         {
                             _log.Error("Error accessing process information: " + ex.Message);
                         }
+                        catch (InvalidOperationException ex) // The process exited after it was listed.
+                        {
+                            _log.Error("Error accessing process information: " + ex.Message);
+                        }
                     }
                     else
                     {
@@ -261,9 +266,14 @@ namespace BrideRen.Monitors
                 catch (Exception ex)
                 {
                     _log.Trace($"Threw an exception in GetExecutablePath1: {ex.GetType()} - {ex.Message}");
-                    // Errors other than the two caught above are rethrown to the watch loop, which
+                    // Errors other than the three caught above are rethrown to the watch loop, which
                     // does not catch them.
                     throw;
+                }
+                finally
+                {
+                    // Each Process holds a native handle.
+                    foreach (var process in matchingProcesses) process.Dispose();
                 }
 
                 return string.Empty; // Default return value or indication of process not found or error accessing it
@@ -402,9 +412,10 @@ namespace BrideRen.Monitors
             {
                 _log.Trace("GetExecutablePath4(string " + targetExecutable + ") // Use System.Diagnostics.PerformanceCounter");
 
+                Process[] processes = [];
                 try
                 {
-                    var processes = Process.GetProcessesByName(targetExecutable);
+                    processes = Process.GetProcessesByName(targetExecutable);
 
                     foreach (var process in processes)
                     {
@@ -441,6 +452,10 @@ namespace BrideRen.Monitors
                 catch (Exception ex)
                 {
                     _log.Error($"PerformanceCounter failed: {ex.GetType()} - {ex.Message}");
+                }
+                finally
+                {
+                    foreach (var process in processes) process.Dispose();
                 }
 
                 // This line is also reached when processes existed but none matched, or when an

@@ -153,8 +153,8 @@ namespace BrideRen.Processors
                 {
                     // The payload is serialised again on each attempt, after allowed_mentions and
                     // flags have been set above.
-                    var content = new StringContent(jsonPayload.ToJsonString(), Encoding.UTF8, "application/json");
-                    var response = await s_httpClient.PostAsync(DiscordWebhooks.ConvertSecureStringToString(webhookUrl), content);
+                    using var content = new StringContent(jsonPayload.ToJsonString(), Encoding.UTF8, "application/json");
+                    using var response = await s_httpClient.PostAsync(DiscordWebhooks.ConvertSecureStringToString(webhookUrl), content);
                     if (!response.IsSuccessStatusCode)
                     {
                         LogError($"Attempt {attempt}/3 ({messageID}): Failed to send Discord message: {response.StatusCode} - {response.ReasonPhrase}");
@@ -199,13 +199,13 @@ namespace BrideRen.Processors
                 double m = l - c / 2;
                 double r = 0, g = 0, b = 0;
 
-                // The hue bands choose which channel gets c, x or 0. Every hue from 0 to 359 lands
-                // in exactly one band.
-                if (h < 85)
+                // The 60-degree hue bands choose which channel gets c, x or 0. Every hue from 0 to
+                // 359 lands in exactly one band.
+                if (h < 60)
                 {
                     r = c; g = x; b = 0;
                 }
-                else if (h < 130)
+                else if (h < 120)
                 {
                     r = x; g = c; b = 0;
                 }
@@ -213,15 +213,15 @@ namespace BrideRen.Processors
                 {
                     r = 0; g = c; b = x;
                 }
-                else if (h < 220)
+                else if (h < 240)
                 {
                     r = 0; g = x; b = c;
                 }
-                else if (h < 290)
+                else if (h < 300)
                 {
                     r = x; g = 0; b = c;
                 }
-                else // 290-359
+                else // 300-359
                 {
                     r = c; g = 0; b = x;
                 }

@@ -100,8 +100,12 @@ Inner Stack Trace: {ex.InnerException?.StackTrace}");
 				}
 
 				// This runs outside the lock so that enqueuing never waits on slow work. An
-				// exception thrown here ends the worker thread.
-				TryProcessItem(item);
+				// exception thrown here is reported and the worker goes on with the next item.
+				try {
+					TryProcessItem(item);
+				} catch (Exception ex) {
+					ReportException(item?.ToString() ?? string.Empty, ex);
+				}
 
 				lock (_lockObject) {
 					isWorkRemaining = _itemQueue.Count > 0;
@@ -117,9 +121,8 @@ Inner Stack Trace: {ex.InnerException?.StackTrace}");
 		protected virtual void TryProcessItem(T item) { }
 
 		public void Start() {
-			// A thread blocked in Monitor.Wait or Sleep counts as already running. A thread busy
-			// processing does not, and falls through.
-			if (_workerThread is not null && (_workerThread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0) {
+			// A live worker counts as already running, whether it is waiting or busy processing.
+			if (_workerThread is not null && _workerThread.IsAlive && _isRunning) {
 				LogTrace(QueueName + " Thread is already running or processing. Start() aborted.");
 				return;
 			}
@@ -127,8 +130,8 @@ Inner Stack Trace: {ex.InnerException?.StackTrace}");
 			if (_isRunning) {
 				LogError(QueueName + " _isRunning = true but thread is not actually running. We must have stepped into the Upside Down. Let's fix it.");
 				_isRunning = false;
-				// If the old thread does not exit within a second, a new one is started anyway, so
-				// two workers may share the queue.
+				// Reached only when the old thread is no longer alive, so two workers never share the
+				// queue.
 				if (_workerThread is not null && !_workerThread.Join(1000)) {
 					LogError("Thread for " + QueueName + " is unresponsive, re-initiallizing.");
 				}

@@ -65,8 +65,8 @@ namespace BrideRen.Processors
 
 		private void BuildJson(JsonObject jObj, in KillFeedData item, params string[] fieldNameArr) {
 			foreach (string s in fieldNameArr) {
-				// Each name must be a key in ToJsonPropertyMap. A missing key throws, and that
-				// kills the worker thread.
+				// Each name must be a key in ToJsonPropertyMap. A missing key throws, and the
+				// worker reports it and drops the item.
 				jObj[s] = KillFeedData.ToJsonPropertyMap[s](item);
 			}
 		}

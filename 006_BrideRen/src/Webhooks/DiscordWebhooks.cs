@@ -42,10 +42,11 @@ namespace BrideRen.Webhooks
             // gives an empty secret and nothing is cached.
             if (!webhooksCache.TryGetValue(requestedFeed, out var retVal))
             {
-                retVal = await EphemeralTokenManager.FetchKFWebhook(guid, requestedFeed.ToString());
-                // Add throws on a duplicate key, which can happen if two awaits for the same feed
-                // overlap.
-                if (retVal.Length > 0) webhooksCache.Add(requestedFeed, retVal);
+                var fetchGuid = guid;
+                retVal = await EphemeralTokenManager.FetchKFWebhook(fetchGuid, requestedFeed.ToString());
+                // Two overlapping fetches for the same feed both store their secret; one fetched
+                // for a guid that has since changed is not cached under the new one.
+                if (retVal.Length > 0 && fetchGuid == guid) webhooksCache[requestedFeed] = retVal;
             }
             return retVal;
         }

@@ -237,7 +237,7 @@ namespace BrideRen.Managers.GameStateMgmt
             // GameState is set before GameMode. A GameStateChanged subscriber that reads GameMode
             // therefore sees the mode from before this call.
             SetGameStateFromMode(gameMode);
-            if (gameMode != GameModes.SC_Frontend || gameMode != GameModes.SC_Default)
+            if (gameMode != GameModes.SC_Frontend && gameMode != GameModes.SC_Default)
             {
                 if (gameMode != _previousGameMode)
                 {
