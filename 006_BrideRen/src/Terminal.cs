@@ -755,7 +755,8 @@ namespace BrideRen
                         TerminalBox.Select(0, cutIndex);
                         TerminalBox.SelectedText = string.Empty;
                         // The caret or selection goes back where it was, less the removed text.
-                        TerminalBox.Select(Math.Max(0, selStart - cutIndex), Math.Max(0, selEnd - cutIndex) - Math.Max(0, selStart - cutIndex));
+                        int newStart = Math.Max(0, selStart - cutIndex);
+                        TerminalBox.Select(newStart, Math.Max(0, selEnd - cutIndex) - newStart);
                     }
                 }
             }
