@@ -3,6 +3,6 @@
 # The stand-in netsh (stubs/netsh) comes first on PATH; the ECHelper needs an English UI.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 006_BrideRen/BrideRen.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build src/BrideRen/BrideRen.csproj -nologo -v q -clp:ErrorsOnly
 export PATH="$PWD/stubs/netsh:$PATH" LANG=en_US.UTF-8 MONO_IOMAP=all
-exec mono 006_BrideRen/bin/Debug/net48/BrideRen.exe "$@" | grep --line-buffered -v '^SendMessage ('
+exec mono src/BrideRen/bin/Debug/net48/BrideRen.exe "$@" | grep --line-buffered -v '^SendMessage ('
