@@ -9,8 +9,8 @@ namespace BraneZa
     public sealed class NetshArgs(ushort port)
     {
         /// <summary>
-        /// This name must match the name in ShowAdvFir and AdvFirewallRemove, or the show and
-        /// delete commands will not find the rule that was added.
+        /// ShowAdvFir, AdvFirewallAdd and AdvFirewallRemove all use this name, so the show and
+        /// delete commands find the rule that was added.
         /// </summary>
         public const string ruleName = $"{BuildConstants.AppName} WebSocket Server";
         public const string UriIdentifier = "BrideRen.Websocket";
@@ -19,10 +19,10 @@ namespace BraneZa
 
         public ushort Port => port;
         private string UriTemplate => $"http://+:{port}/{UriIdentifier}";
-        public static string ShowAdvFir => $"advfirewall firewall show rule name=\"{BuildConstants.AppName} WebSocket Server\"";
+        public static string ShowAdvFir => $"advfirewall firewall show rule name=\"{ruleName}\"";
         public string UrlAclAdd => "http add urlacl url=" + UriTemplate + " user=Everyone";
         public string AdvFirewallAdd => $"advfirewall firewall add rule name=\"{ruleName}\" dir=in action=allow protocol=TCP localport={port}";
-        public static string AdvFirewallRemove => $"advfirewall firewall delete rule name=\"{BuildConstants.AppName} WebSocket Server\"";
+        public static string AdvFirewallRemove => $"advfirewall firewall delete rule name=\"{ruleName}\"";
 
     }
 }

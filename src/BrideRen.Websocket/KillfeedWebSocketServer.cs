@@ -222,7 +222,7 @@ namespace BrideRen.Websocket
         /// </summary>
         bool LaunchECHelper(ushort port)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIREREN Killfeed ECHelper.exe");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BraneZa.BuildConstants.HelperExeFileName);
 
             if (!File.Exists(exe))
             {

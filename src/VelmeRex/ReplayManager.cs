@@ -174,8 +174,8 @@ public class ReplayManager
         private string _logPath = logFilePath;
         
         private Regex gameStateRegex = new Regex(BrideRen.RegexStrings.KillFeedRegex.GameStatePattern, RegexOptions.Compiled);
-        private Regex actorKillRegex = new Regex(Regex.Escape("[Notice] <Actor Death>"), RegexOptions.Compiled);
-        private Regex timeStampRegex = new Regex(@"^<(?<timestamp>\d{4}(?:-\d{2}){2}T(?:\d{2}:){2}\d{2}.\d{3}Z)>", RegexOptions.Compiled);
+        private Regex actorKillRegex = new Regex(BrideRen.RegexStrings.KillFeedRegex.KillFeedPattern, RegexOptions.Compiled);
+        private Regex timeStampRegex = new Regex(BrideRen.RegexStrings.KillFeedRegex.LoglineTimestampPattern, RegexOptions.Compiled);
 
         internal IEnumerable<ReplayEvent> GetReplayEvents()
         {
@@ -197,7 +197,7 @@ public class ReplayManager
 
                 // The timestamp must match this exact format; only differences between timestamps
                 // are used, so the shared DateTimeStyles choice cancels out.
-                var logTimeStamp = DateTime.ParseExact(findTimeStamp.Groups["timestamp"].Value, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
+                var logTimeStamp = DateTime.ParseExact(findTimeStamp.Groups["timestamp"].Value, BrideRen.RegexStrings.KillFeedRegex.FormatTimeStamp, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
 
                 // The first accepted line has zero duration; a line without a timestamp is skipped
                 // and does not reset the gap.

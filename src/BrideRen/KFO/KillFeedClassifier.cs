@@ -159,7 +159,7 @@ public static class KillFeedClassifier
             _log(LogLevel.Trace, "isAttackerNPC -> true");
         }
         // Substring match, case-sensitive, anywhere in the attacker name.
-        bool isAttackerTurret = killData.attacker.Contains("PU_SecurityNetwork");
+        bool isAttackerTurret = killData.attacker.Contains(NPCStationTurretsPattern);
         if (isAttackerTurret)
         {
             _log(LogLevel.Trace, "isAttackerTurret -> true");

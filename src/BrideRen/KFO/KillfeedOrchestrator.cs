@@ -2,6 +2,7 @@ using BrideRen.Logging;
 using BrideRen.Managers.GameStateMgmt;
 using BrideRen.Managers.RealmSettings;
 using BrideRen.Processors;
+using BrideRen.RegexStrings;
 using BrideRen.Security;
 using System.Drawing;
 using System.Net.Http;
@@ -34,17 +35,17 @@ namespace BrideRen.KFO
         private List<KillFeedData>? acCollection;
 
         // Compiled regex for performance
-        private Regex ActorKillRegex = new Regex(@"^<(?<timestamp>\d{4}(?:-\d{2}){2}T(?:\d{2}:){2}\d{2}.\d{3}Z)> .* CActor::Kill: '(?<victim>.*?)' .*?\ in zone '(?<zone>.*?)' killed by '(?<attacker>.*?)' .*?\ using '(?<weapon>.*?)' .*?\ with damage type '(?<deathType>.*?)'", RegexOptions.Compiled);
+        private Regex ActorKillRegex = new Regex(KillFeedRegex.ActorDeathPattern, RegexOptions.Compiled);
         /// <summary>
         /// Strips a trailing underscore-plus-digits serial, so "weapon_12345" becomes "weapon". The
         /// same rule applies to zone names.
         /// </summary>
-        private Regex serialStripperRegex = new Regex(@"_\d+$", RegexOptions.Compiled);
+        private Regex serialStripperRegex = new Regex(KillFeedRegex.SerialNumberPattern, RegexOptions.Compiled);
         /// <summary>
         /// Captures the src of the first img inside a div with class "thumb". The value may be
         /// protocol-relative (starting with "//").
         /// </summary>
-        private Regex RsiHandleAvatarRegex = new Regex(@"<div\s+class\s*=\s*""thumb"".*?>\s*<img\s+src\s*=\s*""(.*?)""", RegexOptions.Compiled);
+        private Regex RsiHandleAvatarRegex = new Regex(KillFeedRegex.RSIHandleAvatarPattern, RegexOptions.Compiled);
 
         private RealmSettingsManager? rSM;
         private RealmSettings? currentRealmSettings;
@@ -135,7 +136,7 @@ namespace BrideRen.KFO
                 return;
             }
 
-            Uri rsiHandleUri = new Uri($"https://robertsspaceindustries.com/en/citizens/{RSIHandle}");
+            Uri rsiHandleUri = new Uri(string.Format(KillFeedRegex.RSIHandleCitizenUrlFormat, RSIHandle));
             string imgUrl = string.Empty;
             // Any failure, or HTML with no thumb match, leaves imgUrl empty, so the avatar URL is
             // reset to empty below.
@@ -452,7 +453,7 @@ namespace BrideRen.KFO
         private DateTime ConvertLogTimestampToDateTime(string logTimeStamp)
         {
             // The format requires exactly three fractional digits, which the regex also enforces.
-            return DateTime.ParseExact(logTimeStamp, "yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal);
+            return DateTime.ParseExact(logTimeStamp, KillFeedRegex.FormatTimeStamp, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal);
         }
 
         private void RecordACtoList(KillFeedData killData)

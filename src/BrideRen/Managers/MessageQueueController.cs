@@ -13,12 +13,12 @@ namespace BrideRen.Managers
     {
         private const string traceCategory = "mQControl";
         private Regex gameStateRegex = new Regex(KillFeedRegex.GameStatePattern, RegexOptions.Compiled);
-        private Regex actorKillRegex = new Regex(Regex.Escape("[Notice] <Actor Death>"), RegexOptions.Compiled);
+        private Regex actorKillRegex = new Regex(KillFeedRegex.KillFeedPattern, RegexOptions.Compiled);
 
         /// <summary>
         /// Initializes a new instance of the <see cref="MessageQueueController"/> class.
         /// </summary>
-        public MessageQueueController() : base("mQControl", TerminalColors.GetColor(TerminalColor.GameLogs)) { }
+        public MessageQueueController() : base(traceCategory, TerminalColors.GetColor(TerminalColor.GameLogs)) { }
 
         /// <summary>
         /// Event triggered when a message is processed.

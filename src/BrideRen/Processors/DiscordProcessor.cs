@@ -280,7 +280,7 @@ namespace BrideRen.Processors
             embed["color"] = UsernameEmbedColorGenerator.HashToVibrantColor(item.gameStateData.RSIHandle);
 
             // Timestamp (ISO 8601)
-            embed["timestamp"] = item.timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            embed["timestamp"] = item.timestamp.ToUniversalTime().ToString(KillFeedRegex.FormatTimeStamp);
 
             // Footer
             var footer = new JsonObject
@@ -310,7 +310,7 @@ namespace BrideRen.Processors
             var author = new JsonObject
             {
                 ["name"] = item.gameStateData.RSIHandle,
-                ["url"] = $"https://robertsspaceindustries.com/en/citizens/{item.gameStateData.RSIHandle}",
+                ["url"] = string.Format(KillFeedRegex.RSIHandleCitizenUrlFormat, item.gameStateData.RSIHandle),
                 ["icon_url"] = !string.IsNullOrEmpty(authorIconUrl) ? authorIconUrl : "https://killfeed.example/app/Author.png"
             };
 

@@ -2,6 +2,7 @@ using BrideRen.Managers.GameStateMgmt;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using static BrideRen.RegexStrings.KillFeedRegex;
 
 namespace BrideRen.Processors
 {
@@ -22,8 +23,8 @@ namespace BrideRen.Processors
 				return;
 			}
 
-			if (logLine.Contains("AccountLoginCharacterStatus_Character")) {
-				var match = Regex.Match(logLine, "Name\\s+([^\\s]+)", RegexOptions.IgnoreCase);
+			if (logLine.Contains(Identifier_AccountLogin)) {
+				var match = Regex.Match(logLine, RSIHandlePattern, RegexOptions.IgnoreCase);
 				if (match.Success) {
 					if (match.Groups.Count > 1) {
 						SetRsiHandle(match.Groups[1].Value);
@@ -32,10 +33,10 @@ namespace BrideRen.Processors
 						LogError("Line matched RSIHandlePattern, but didn't return value: " + logLine); 
 					}
 				}
-			} else if ((logLine.Contains("<Context Establisher Done> establisher=\"CReplicationModel\"")
-				|| logLine.Contains("<Context Establisher Done> establisher=\"Network\""))
+			} else if ((logLine.Contains(Identifier_GameModeChange)
+				|| logLine.Contains(Identifier_GameModeLaunch))
 				&& logLine.EndsWith("]")) {
-				var gMatch = Regex.Match(logLine, "gamerules=\"([^\"]+)\"");
+				var gMatch = Regex.Match(logLine, GameModePattern);
 				if (gMatch.Success) {
 					if (gMatch.Groups.Count > 1) {
 						SetGameModeFromString(gMatch.Groups[1].Value);
@@ -43,11 +44,11 @@ namespace BrideRen.Processors
 					}
 					LogError("GameModePattern regex matched nothing. The log is a liar: " + logLine);
 				}
-			} else if (logLine.Contains("> Map[") || logLine.Contains("> Mode[")) {
+			} else if (logLine.Contains(Identifier_ACMap) || logLine.Contains(Identifier_ACMode)) {
 				// Anchored at both ends, the value may not contain brackets and must be followed
 				// by a numeric index. For example "<t> Map[Foo][3]" yields type "Map" and value
 				// "Foo".
-				var match = Regex.Match(logLine, "^<.*?> (Mode|Map)\\[([^\\[\\]]+)\\]\\[\\d+\\]$");
+				var match = Regex.Match(logLine, ACModeMapPattern);
 				if (match.Success) {
 					if (match.Groups.Count > 2) {
 						string type = match.Groups[1].Value;     // "Mode" or "Map"
@@ -65,14 +66,14 @@ namespace BrideRen.Processors
 						LogError("Line matched ACModeMapPattern, but didn't return enough values: " + logLine);
 					}
 				}
-			} else if (logLine.Contains("<[EALobby] EALobbyCreate>")) {
+			} else if (logLine.Contains(Identifier_CreateACLobby)) {
 				SetGameState(GameStates.ArenaCommander);
 				return;
-			} else if (logLine.Contains("<[EALobby] SettingMatchNetworkType> [EALobby]")) {
+			} else if (logLine.Contains(Identifier_NetworkType)) {
 				// The negative lookahead rejects a match if a later "from <target>" appears on the
 				// same line. This makes the reported network type the final transition's target,
 				// taken from group 2.
-				var match = Regex.Match(logLine, "<\\[EALobby\\] SettingMatchNetworkType>.*?from (\\w+)\\[\\d+\\] to (\\w+)\\[\\d+\\](?!.*from \\2)");
+				var match = Regex.Match(logLine, ACNetworkTypePattern);
 				if (match.Success) {
 					if (match.Groups.Count > 2) {
 						SetNetworkTypeFromString(match.Groups[2].Value);
@@ -80,8 +81,8 @@ namespace BrideRen.Processors
 					}
 					LogError("Line matched ACNetworkTypePattern, but didn't return enough values: " + logLine);
 				}
-			} else if (logLine.Contains("CEntityComponentFrontendPUUIProvider::AddAccessibleDestinations")) {
-				var match = Regex.Match(logLine, "player \\[([^\\]]+)\\]");
+			} else if (logLine.Contains(Identifier_MainMenuLoaded)) {
+				var match = Regex.Match(logLine, RSIHandleFromPUUIPattern);
 				if (match.Success) {
 					if (match.Groups.Count > 1) {
 						SetRsiHandle(match.Groups[1].Value);
@@ -91,8 +92,8 @@ namespace BrideRen.Processors
 				}
 				SetGameState(GameStates.MainMenu);
 				return;
-			} else if (logLine.Contains("<RequestInventory>") && logLine.Contains("completed for Player[")) {
-				var match = Regex.Match(logLine, "<RequestInventory>.*?completed.*?Player\\[([^\\]]+)\\]");
+			} else if (logLine.Contains(Identifier_InventoryComplete1) && logLine.Contains(Identifier_InventoryComplete2)) {
+				var match = Regex.Match(logLine, RSIHandleFromInventoryPattern);
 
 				if (match.Success) {
 					if (match.Groups.Count > 1) {
@@ -101,7 +102,7 @@ namespace BrideRen.Processors
 					}
 					LogError("Line matched RSIHandleFromInventoryPattern, but didn't return value: " + logLine);
 				}
-			} else if (logLine.Contains("<[GameRules] GameRulesActionEvent_GameModeDestroyed>")) {
+			} else if (logLine.Contains(Identifier_GameRulesDestroyed)) {
 				// Only this branch notifies the sink without returning, though it is last, so
 				// nothing follows anyway.
 				_sink.ApplyLeavingActiveSession();

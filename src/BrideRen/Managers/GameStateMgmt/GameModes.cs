@@ -13,7 +13,7 @@ namespace BrideRen.Managers.GameStateMgmt
       SC_Default = 0,
 
       // NULL
-      unknown = -2147483648,
+      unknown = int.MinValue,
       //Free Flight
       EA_FreeFlight = 1,
       //Pirate Swarm
