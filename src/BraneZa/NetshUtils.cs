@@ -101,7 +101,7 @@ namespace BraneZa
 
         internal static bool TryRemoveUrlAcl(string oldUrlAcl) => RunNetsh(string.Format(NetshArgs.UrlAclRemoveTemplate, oldUrlAcl)).Contains(UrlAclRemoveSuccess);
 
-        internal static bool TryRemoveFirAdv() => RunNetsh(NetshArgs.AdvFirewallRemove).Contains(AdvFirRemoveSuccess);
+        internal static bool TryRemoveAdvFir() => RunNetsh(NetshArgs.AdvFirewallRemove).Contains(AdvFirRemoveSuccess);
 
         internal static bool TryAddAdvFir(NetshArgs netshArgs) => RunNetsh(netshArgs.AdvFirewallAdd).Contains(AdvFirAddSuccess);
     }

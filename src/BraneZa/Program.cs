@@ -105,7 +105,7 @@ namespace BraneZa
                     NetshUtils.TryRemoveUrlAcl(acl);
 
                 if (NetshUtils.TryCheckForAdvFir())
-                    NetshUtils.TryRemoveFirAdv();
+                    NetshUtils.TryRemoveAdvFir();
 
                 if (!cleanup)
                 {

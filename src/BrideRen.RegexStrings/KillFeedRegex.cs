@@ -61,7 +61,7 @@ namespace BrideRen.RegexStrings
         // Constants for regular expression patterns
         public const string ActorDeathPattern = @"^<(?<timestamp>\d{4}(?:-\d{2}){2}T(?:\d{2}:){2}\d{2}.\d{3}Z)> .* CActor::Kill: '(?<victim>.*?)' .*?\ in zone '(?<zone>.*?)' killed by '(?<attacker>.*?)' .*?\ using '(?<weapon>.*?)' .*?\ with damage type '(?<deathType>.*?)'";
         public const string NPCPattern = "PU_Human"; // Simple wildmen
-        public const string NPCPattern1 = "NPC_Archetypes"; // Cannibals, dual wield pirates, etc... weird wildmen.
+        public const string NPCArchetypesPattern = "NPC_Archetypes"; // Cannibals, dual wield pirates, etc... weird wildmen.
         public const string NPCPilotPattern = "PU_Pilots"; // Pilot NPCs
         public const string NPCStationTurretsPattern = "PU_SecurityNetwork"; // Pilots that fly station defense turrets
         public const string NPCHellHoundPattern = "Kopion_"; // Hellhound
@@ -82,7 +82,7 @@ namespace BrideRen.RegexStrings
         /// <summary>
         /// Method to check if kill feed event involves NPC parts and return negative value to be used in false positive killfeed
         /// </summary>
-        /// <param StringName="value">Value of Actor Name to check</param>
+        /// <param name="value">Value of Actor Name to check</param>
         /// <returns>True if Actor is NPC, False is Actor is RSI User.</returns>
         public static bool IsNPC(string value)
         {
@@ -90,7 +90,7 @@ namespace BrideRen.RegexStrings
             // the name; the turret pattern is also checked only here.
             return
                 value.Contains(NPCPattern) || value.Contains(NPCPilotPattern) ||
-                value.Contains(NPCPattern1) || value.Contains(NPCSpaceCowPattern) ||
+                value.Contains(NPCArchetypesPattern) || value.Contains(NPCSpaceCowPattern) ||
                 value.Contains(NPCHellHoundPattern) || value.Contains(NPCStationTurretsPattern) ||
                 value.Contains(NPCShipJackerPattern) || value.StartsWith(NPCValakarJuvePattern) ||
                 value.StartsWith(NPCValakarAdultPattern) || value.StartsWith(NPCValakarApexPattern) ||
@@ -100,7 +100,7 @@ namespace BrideRen.RegexStrings
         /// <summary>
         /// Method to check if kill feed event involves NPC parts and return negative value to be used in false positive killfeed
         /// </summary>
-        /// <param StringName="value">Value of Actor Name to check</param>
+        /// <param name="value">Value of Actor Name to check</param>
         /// <returns>True if Actor is NPC, False is Actor is RSI User.</returns>
         public static bool IsAttackerNPC(string value)
         {
@@ -108,7 +108,7 @@ namespace BrideRen.RegexStrings
             // NPC.
             return
                 value.Contains(NPCPattern) || value.Contains(NPCPilotPattern) ||
-                value.Contains(NPCPattern1) || value.Contains(NPCSpaceCowPattern) ||
+                value.Contains(NPCArchetypesPattern) || value.Contains(NPCSpaceCowPattern) ||
                 value.Contains(NPCHellHoundPattern) ||
                 value.Contains(NPCShipJackerPattern) || value.Contains(NPCValakarJuvePattern) ||
                 value.Contains(NPCValakarAdultPattern) || value.Contains(NPCValakarApexPattern) ||

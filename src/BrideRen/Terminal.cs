@@ -526,16 +526,16 @@ namespace BrideRen
             {
                 Instance.BeginInvoke(new MethodInvoker(() =>
                 {
-                    Instance.localWriteFormattedLog(e);
+                    Instance.WriteFormattedLog(e);
                 }));
             }
             else
             {
-                Instance.localWriteFormattedLog(e);
+                Instance.WriteFormattedLog(e);
             }
         }
 
-        private void localWriteFormattedLog(LogEventArgs e)
+        private void WriteFormattedLog(LogEventArgs e)
         {
             string line;
             if (!ShouldDisplay(e))
@@ -711,7 +711,7 @@ namespace BrideRen
         }
 
         /// <summary>
-        /// Reposts itself to the UI thread if needed, because localWriteFormattedLog touches the
+        /// Reposts itself to the UI thread if needed, because WriteFormattedLog touches the
         /// RichTextBox and must run there.
         /// </summary>
         private void DrainAll()
@@ -727,7 +727,7 @@ namespace BrideRen
                 while (LogEventQueue.Count > 0)
                 {
                     var e = LogEventQueue.Dequeue();
-                    localWriteFormattedLog(e);
+                    WriteFormattedLog(e);
                 }
             }
         }

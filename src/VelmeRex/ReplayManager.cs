@@ -76,7 +76,7 @@ public class ReplayManager
         _cts = new CancellationTokenSource();
     }
 
-    private async Task DequeueNext(CancellationTokenSource __cts)
+    private async Task DequeueNext(CancellationTokenSource cts)
     {
         var replayEvent = currentReplayEvents.Dequeue();
         if (OnReplayLogLineReported is not null)
@@ -90,7 +90,7 @@ public class ReplayManager
             {
                 // Each event's ReplayDuration is the gap since the line before it, so once a line
                 // is reported the delay is the next line's own gap.
-                await Task.Delay(nextEvent.ReplayDuration, __cts.Token);
+                await Task.Delay(nextEvent.ReplayDuration, cts.Token);
             }
             catch (TaskCanceledException)
             {

@@ -204,7 +204,7 @@ public static class KillFeedClassifier
                 }
                 else
                 {
-                    killData.killFeedComment = string.Format(OopsiesStrings.GetCrashSring(), killData.gameStateData.RSIHandle);
+                    killData.killFeedComment = string.Format(OopsiesStrings.GetCrashString(), killData.gameStateData.RSIHandle);
                 }
                 killData.destinationfeed = KillFeedData.DestinationFeed.oopsies_kf;
             }

@@ -47,7 +47,7 @@ namespace BrideRen.KFO
         /// </summary>
         private Regex RsiHandleAvatarRegex = new Regex(KillFeedRegex.RSIHandleAvatarPattern, RegexOptions.Compiled);
 
-        private RealmSettingsManager? rSM;
+        private RealmSettingsManager? realmSettingsManager;
         private RealmSettings? currentRealmSettings;
 
         public EventHandler? NeedRealmSettingsUpdate;
@@ -64,9 +64,9 @@ namespace BrideRen.KFO
         }
 
 
-        public void UpdateRealmSettings(ref RealmSettingsManager rSM)
+        public void UpdateRealmSettings(ref RealmSettingsManager realmSettingsManager)
         {
-            this.rSM = rSM;
+            this.realmSettingsManager = realmSettingsManager;
             if (CurrentGuidRealm != null)
             {
                 // UpdateRealm ignores the realm already set, so the new settings are passed on here.
@@ -80,7 +80,7 @@ namespace BrideRen.KFO
         /// </summary>
         public void UpdateRealmSettings(GuidRealm guidRealm)
         {
-            if (rSM != null && rSM.TryGet((ulong)guidRealm.Realm, out var newSettings))
+            if (realmSettingsManager != null && realmSettingsManager.TryGet((ulong)guidRealm.Realm, out var newSettings))
             {
                 currentRealmSettings = newSettings;
                 LogTrace($"Updated RealmSettings for {guidRealm.Name} ({guidRealm.Realm})");
@@ -102,7 +102,7 @@ namespace BrideRen.KFO
             killfeedDBProcessor.UpdateGuidRealm(guidRealm);
             discordProcessor.Guid = guidRealm.Guid;
 
-            if (rSM != null)
+            if (realmSettingsManager != null)
             {
                 UpdateRealmSettings(guidRealm);
             }
@@ -328,12 +328,12 @@ namespace BrideRen.KFO
             catch (Exception) { return "*Error*"; }
         }
 
-        public void EnqueueMessage(string logLine, GameStateData gSD)
+        public void EnqueueMessage(string logLine, GameStateData gameStateData)
         {
             // Blank lines are dropped before queueing. TryProcessItem checks again for items
             // queued by other paths.
             if (string.IsNullOrWhiteSpace(logLine)) { return; }
-            EnqueueItem((logLine, gSD));
+            EnqueueItem((logLine, gameStateData));
         }
         protected override void TryProcessItem((string, GameStateData) item)
         {
@@ -344,25 +344,25 @@ namespace BrideRen.KFO
             try
             {
                 // Compare with regex
-                Match match1 = ActorKillRegex.Match(item.Item1);
-                if (match1.Success)
+                Match match = ActorKillRegex.Match(item.Item1);
+                if (match.Success)
                 {
                     killData.gameStateData = item.Item2;
 
-                    killData.victim = match1.Groups["victim"].Value;
-                    killData.attacker = match1.Groups["attacker"].Value;
+                    killData.victim = match.Groups["victim"].Value;
+                    killData.attacker = match.Groups["attacker"].Value;
                     // Serial suffixes are removed so the same weapon or zone groups together
                     // regardless of instance number.
-                    killData.weapon = serialStripperRegex.Replace(match1.Groups["weapon"].Value, string.Empty);
-                    killData.zone = serialStripperRegex.Replace(match1.Groups["zone"].Value, string.Empty);
-                    killData.timestamp = ConvertLogTimestampToDateTime(match1.Groups["timestamp"].Value);
+                    killData.weapon = serialStripperRegex.Replace(match.Groups["weapon"].Value, string.Empty);
+                    killData.zone = serialStripperRegex.Replace(match.Groups["zone"].Value, string.Empty);
+                    killData.timestamp = ConvertLogTimestampToDateTime(match.Groups["timestamp"].Value);
 
                     // The death type text must match an enum member name exactly. An unknown value
                     // is logged and stored as NULL, and the kill is still routed.
-                    if (!Enum.TryParse<KillFeedData.DeathType>(match1.Groups["deathType"].Value, out var dType))
+                    if (!Enum.TryParse<KillFeedData.DeathType>(match.Groups["deathType"].Value, out var dType))
                     {
                         dType = KillFeedData.DeathType.NULL;
-                        LogError("Unknown DeathType value when asigning killData: " + match1.Groups["deathType"].Value);
+                        LogError("Unknown DeathType value when asigning killData: " + match.Groups["deathType"].Value);
                     }
                     killData.deathType = dType;
 
@@ -500,9 +500,9 @@ namespace BrideRen.KFO
             if (acGroup is not null && acGroup.Any())
             {
                 var maxLength = acGroup.Max(g => g.Victim.Length);
-                foreach (var tentry in acGroup)
+                foreach (var entry in acGroup)
                 {
-                    sb.AppendLine($"`{tentry.Victim.PadRight(maxLength)}`   Count: {tentry.Count}");
+                    sb.AppendLine($"`{entry.Victim.PadRight(maxLength)}`   Count: {entry.Count}");
                 }
             }
             else if (acDeaths > 0)

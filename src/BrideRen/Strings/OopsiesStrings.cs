@@ -52,7 +52,7 @@ public static class OopsiesStrings
     /// Each call makes a new Random, which in .NET 8 is seeded independently, so rapid calls still
     /// vary.
     /// </summary>
-    public static string GetCrashSring() => CrashStrings[new Random().Next(CrashStrings.Length)];
+    public static string GetCrashString() => CrashStrings[new Random().Next(CrashStrings.Length)];
 
     public static string GetNPCTurretString() => NPCTurretStrings[new Random().Next(NPCTurretStrings.Length)];
 

@@ -343,11 +343,11 @@ namespace BrideRen.Managers.GameStateMgmt
 
     public class NetworkTypeChangedEventArgs : EventArgs
     {
-        public NetworkTypes OnlineMode { get; }
+        public NetworkTypes NetworkType { get; }
 
-        public NetworkTypeChangedEventArgs(NetworkTypes onlineMode)
+        public NetworkTypeChangedEventArgs(NetworkTypes networkType)
         {
-            OnlineMode = onlineMode;
+            NetworkType = networkType;
         }
     }
 }
