@@ -175,8 +175,7 @@ namespace BrideRen.KFO
         {
             string url = string.Empty;            
             string imgApiBaseUrl = @"https://killfeed-thumbs.example/resources/guildthumbs/";
-            string resolvedRsiHandle = string.Empty;
-            string fetchedOrgResult = string.Empty;
+            string orgSid = string.Empty;
 
             // Determine org and thumbnail filepath
             if (string.IsNullOrEmpty(rsiHandle)){
@@ -194,18 +193,17 @@ namespace BrideRen.KFO
             
             // This is also reached with an empty handle when the realm has no thumbnail. In that
             // case the fetch returns empty without a request.
-            fetchedOrgResult = await FetchOrgFromRSIHandleAsync(rsiHandle);
-            resolvedRsiHandle = fetchedOrgResult;
+            orgSid = await FetchOrgFromRSIHandleAsync(rsiHandle);
 
             // Results wrapped in asterisks, such as "*Timeout*", are status markers from the fetch
             // and not org SIDs, so they are rejected here.
-            bool validOrgResult = !string.IsNullOrEmpty(resolvedRsiHandle) && (!resolvedRsiHandle.StartsWith("*") || !resolvedRsiHandle.EndsWith("*"));
+            bool validOrgResult = !string.IsNullOrEmpty(orgSid) && (!orgSid.StartsWith("*") || !orgSid.EndsWith("*"));
 
             url = string.Empty;
             if (validOrgResult)
             {
                 // We have the SID of the player user, see if there's an image for it
-                string imgApiSID = System.Web.HttpUtility.UrlEncode(resolvedRsiHandle);
+                string imgApiSID = System.Web.HttpUtility.UrlEncode(orgSid);
                 string apiUrl = $"https://killfeed.example/api/getOrgThumb.php?orgsid=" + imgApiSID;
                 try
                 {
@@ -224,7 +222,7 @@ namespace BrideRen.KFO
                             url = JsonNode.Parse(API_Response)?.AsObject()["url"]?.ToString() ?? string.Empty;
                             if (!string.IsNullOrEmpty(url))
                             {
-                                LogInfo("Retrieved " + resolvedRsiHandle + " logo");
+                                LogInfo("Retrieved " + orgSid + " logo");
                             }
                         }                       
                     }
@@ -392,9 +390,7 @@ namespace BrideRen.KFO
                         // terminal and WebSocket. Discord and the database get the summary
                         // instead.
                         case KillFeedData.DestinationFeed.ac_kf:
-                            string klVal = killData.ToString();
-
-                            LogInfo(klVal, colorRoute);
+                            LogInfo(killData.ToString(), colorRoute);
 
                             RecordACtoList(killData);
 

@@ -295,9 +295,9 @@ namespace BrideRen.Monitors
                     catch (Exception ex)
                     {
                         string message = $"\r\nError while monitoring log file: {ex.Message}\r\n" +
-                                         $"Source: {ex.Source?.ToString()}\r\nStack Trace: {ex.StackTrace?.ToString()}\r\n\r\n" +
-                                         $"Inner Message: {ex.InnerException?.Message}\r\nInner Source: {ex.InnerException?.Source?.ToString()}" +
-                                         $"\r\nInner Stack Trace: {ex.InnerException?.StackTrace?.ToString()}";
+                                         $"Source: {ex.Source}\r\nStack Trace: {ex.StackTrace}\r\n\r\n" +
+                                         $"Inner Message: {ex.InnerException?.Message}\r\nInner Source: {ex.InnerException?.Source}" +
+                                         $"\r\nInner Stack Trace: {ex.InnerException?.StackTrace}";
                         LogError(message);
                     }
                 }

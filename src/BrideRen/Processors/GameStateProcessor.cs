@@ -53,14 +53,12 @@ namespace BrideRen.Processors
 					if (match.Groups.Count > 2) {
 						string type = match.Groups[1].Value;     // "Mode" or "Map"
 						string value = match.Groups[2].Value;
-						if (type is string valueString) {
-							if (valueString == "Mode") {
-								SetGameModeFromString(value);
-								return;
-							} else if (valueString == "Map") {
-								SetMapFromString(value);
-								return;
-							}
+						if (type == "Mode") {
+							SetGameModeFromString(value);
+							return;
+						} else if (type == "Map") {
+							SetMapFromString(value);
+							return;
 						}
 					} else {
 						LogError("Line matched ACModeMapPattern, but didn't return enough values: " + logLine);

@@ -180,8 +180,7 @@ namespace BrideRen.Processors {
 			string guid = Guid.NewGuid().ToString();
 			// A GUID string is 36 characters, so this keeps the last 10 characters of its final
 			// hex group.
-			int start = guid.Length - 10;
-			string traceId = guid[start..];
+			string traceId = guid[^10..];
 			// An attempt counts as success only with a 2xx status and a JSON body whose "ok" is
 			// literally true. Anything else, including a thrown exception, moves on to the next
 			// attempt.

@@ -50,11 +50,10 @@ namespace BrideRen.Managers.RealmSettings
 
         private static HttpClient CreateHttpClient()
         {
-            var http = new HttpClient
+            return new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(30)
             };
-            return http;
         }
 
         public static async Task<RealmSettingsEnvelope> FetchSettingsAsync(
@@ -84,9 +83,8 @@ namespace BrideRen.Managers.RealmSettings
                 // that into SettingsFetchFailed.
                 resp.EnsureSuccessStatusCode();
                 // A body of JSON null gives an empty envelope instead of null.
-                var envelope = await resp.Content.ReadFromJsonAsync<RealmSettingsEnvelope>(s_json, ct)
-                               ?? new RealmSettingsEnvelope();
-                return envelope;
+                return await resp.Content.ReadFromJsonAsync<RealmSettingsEnvelope>(s_json, ct)
+                       ?? new RealmSettingsEnvelope();
             }
         }
 
@@ -95,8 +93,7 @@ namespace BrideRen.Managers.RealmSettings
             ulong realmId,
             CancellationToken ct = default)
         {
-            var ids = new List<ulong> { realmId };
-            return FetchSettingsAsync(accessToken, ids, ct);
+            return FetchSettingsAsync(accessToken, new List<ulong> { realmId }, ct);
         }
     }
 
@@ -172,9 +169,7 @@ namespace BrideRen.Managers.RealmSettings
 
                     if (unauthorizedIds.Count > 0)
                     {
-                        var changedHandler = AuthorizationChanged;
-                        if (changedHandler != null)
-                            changedHandler(this, unauthorizedIds);
+                        AuthorizationChanged?.Invoke(this, unauthorizedIds);
                     }
                 }
 
@@ -197,17 +192,13 @@ namespace BrideRen.Managers.RealmSettings
 
                 if (updated.Count > 0)
                 {
-                    var updatedHandler = SettingsUpdated;
-                    if (updatedHandler != null)
-                        updatedHandler(this, updated);
+                    SettingsUpdated?.Invoke(this, updated);
                 }
             }
             catch (Exception ex)
             {
                 // Do not throw; caller continues on last known settings
-                var failHandler = SettingsFetchFailed;
-                if (failHandler != null)
-                    failHandler(this, ex.Message);
+                SettingsFetchFailed?.Invoke(this, ex.Message);
             }
         }
 
